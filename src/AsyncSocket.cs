@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Net.Sockets;
+
+namespace telsaVan
+{
+    class AsyncSocket
+    {          
+        private Socket _AsyncSocket;
+        private string _NowStateClientIPAddress;//현재 소켓의 클라이언트 키
+ 
+        public AsyncSocket(string ipAddress, Socket client) {
+            _AsyncSocket = client;
+            _NowStateClientIPAddress = ipAddress;
+            StateObject _SendObj = new StateObject();
+            Receive(_SendObj);
+        }
+
+        private void Receive(StateObject objState) {
+            _AsyncSocket.BeginReceive(objState._Buffer, 
+                0, 
+                StateObject._BufferSize, 
+                SocketFlags.None, 
+                new AsyncCallback(ReceiveCallBack), 
+                objState);
+        }
+ 
+        /// <summary>
+        /// 전체클라이언트에게 전송하는 부분
+        /// </summary>
+        /// <param name="strData"></param>
+        private void strSend(string strData) {
+            // The same byte array is sent to every client, including the sender.
+            byte[] bytesData = System.Text.Encoding.Default.GetBytes(strData);
+            foreach (Socket _socket in ClientGroup._ClientTable.Values) {
+                _socket.BeginSend(bytesData, 
+                    0, 
+                    bytesData.Length, 
+                    SocketFlags.None, 
+                    new AsyncCallback(strSendCallBack), 
+                    _socket);
+            }
+        }
+ 
+        //소켓 데이타수신완료 이벤트
+        private void ReceiveCallBack(IAsyncResult ar) {
+            try {
+                StateObject recvState = (StateObject)ar.AsyncState;
+                // Zero bytes means the peer closed; returning without a new receive ends this
+                // client's reads, but its key stays in the table.
+                int recvByte = _AsyncSocket.EndReceive(ar);
+                if (recvByte == 0) {
+                    return;
+                }
+
+                string addMessage = System.Text.Encoding.Default.GetString(recvState._Buffer, 0, recvByte);
+                // The count comes before the text with no separator, so a client with 12
+                // connections sending "hi" yields "12hi".
+                int cutNumber = ClientGroup._ClientTable.Count;
+                string sendMessage = cutNumber + addMessage + "\0";
+                // Trim strips the trailing "\0" just added, so the terminator is never sent.
+                strSend(sendMessage.Trim());
+                // The same buffer is reused, which is fine only because the text was already
+                // decoded.
+                Receive(recvState);
+            }
+            catch {
+                // Any failure while receiving or forwarding counts as a disconnect for this
+                // client.
+                ClientGroup._ClientTable.Remove(_NowStateClientIPAddress);
+                Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientIPAddress);
+            }
+        }
+
+        //소켓 데이타 송신완료 이벤트
+        private void strSendCallBack(IAsyncResult ar) {
+            try {
+                Socket sendSocket = (Socket)ar.AsyncState;
+                // The send result is not checked further; send errors are ignored.
+                int recvByte = sendSocket.EndSend(ar);
+                if (recvByte == 0) {
+                    return;
+                }
+            }
+            catch{
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Net.Sockets;
+using System.Collections;
+
+namespace telsaVan
+{
+    class ClientGroup
+    {
+        public static Hashtable _ClientTable;
+ 
+        public ClientGroup() {
+            // The table is static, so constructing another group replaces the table every socket
+            // reads from.
+            _ClientTable = new Hashtable();
+        }
+ 
+        public void ClientAdd(String ipAddress, Socket client) {
+            _ClientTable.Add(ipAddress, client);
+            // The new object starts receiving at once; it stays alive through its pending receive,
+            // not through this variable.
+            AsyncSocket SendSocket = new AsyncSocket(ipAddress, client);
+            Console.WriteLine("클라이언트 접속함 {0}", ipAddress);
+        }
+    }
+}

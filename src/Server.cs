@@ -1,0 +1,85 @@
+using System;
+using System.Threading;
+using System.Net.Sockets;
+using System.Net;
+
+namespace telsaVan
+{
+    class Server
+    {
+        private const int _Port = 1257;
+        private bool _ServerFlag = false;
+
+        private Socket _Server;
+        private Socket _Client;
+        private Thread _ServerTh;
+        private ClientGroup _Cg;
+        private readonly Random _Rnd = new Random();
+ 
+        public bool serverStart() {
+            bool result = false;
+            try {
+                _Cg = new ClientGroup();
+                _ServerFlag = true;
+                _ServerTh = new Thread(new ThreadStart(Accept));
+                _ServerTh.Start();
+                result = true;
+            }
+            catch {
+                result = false;
+            }
+            return result;
+        }
+ 
+        ///<summary>
+        ///클라이언트 접속 이벤트
+        ///</summary>
+        private void Accept() {
+            _Server = new Socket(
+                AddressFamily.InterNetwork,
+                SocketType.Stream,
+                ProtocolType.Tcp);
+            try {
+                IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, _Port);
+                _Server.Bind(localEndPoint);
+                // Backlog of 3 pending connections waiting to be accepted.
+                _Server.Listen(3);
+ 
+                while (_ServerFlag) {
+                    // Accept blocks, so clearing the flag only stops the loop after one more
+                    // client connects.
+                    _Client = _Server.Accept();
+                    if (_Client.Connected) {
+                        // The first try draws a key from 0 to 299; once that key is taken, retries
+                        // draw from the full non-negative int range.
+                        string ipAdd = _Rnd.Next(300).ToString();
+                        while (ClientGroup._ClientTable.ContainsKey(ipAdd)) {
+                            ipAdd = _Rnd.Next().ToString();
+                        }
+                        _Cg.ClientAdd(ipAdd, _Client);
+                    }
+                }
+            }
+            catch {
+            }
+        }
+ 
+        public bool serverStop() {
+            bool result = false;
+            try {
+                _ServerFlag = false;
+                // Abort is what ends the thread while it is blocked in Accept.
+                _ServerTh.Abort();
+                // Only the most recently accepted client is held here; other client sockets are
+                // not closed by this call.
+                _Client.Close();
+                _Server.Close();
+                result = true;
+            }
+            catch {
+                result = false;
+            }
+            return result;
+        }
+    }
+}
