@@ -47,10 +47,11 @@ namespace telsaVan
         private void ReceiveCallBack(IAsyncResult ar) {
             try {
                 StateObject recvState = (StateObject)ar.AsyncState;
-                // Zero bytes means the peer closed; returning without a new receive ends this
-                // client's reads, but its key stays in the table.
+                // Zero bytes means the peer closed; the client is removed as on a failed receive.
                 int recvByte = _AsyncSocket.EndReceive(ar);
                 if (recvByte == 0) {
+                    ClientGroup._ClientTable.Remove(_NowStateClientIPAddress);
+                    Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientIPAddress);
                     return;
                 }
 
@@ -59,7 +60,7 @@ namespace telsaVan
                 // connections sending "hi" yields "12hi".
                 int cutNumber = ClientGroup._ClientTable.Count;
                 string sendMessage = cutNumber + addMessage + "\0";
-                // Trim strips the trailing "\0" just added, so the terminator is never sent.
+                // Trim strips white space only, not the trailing "\0", so the terminator is sent.
                 strSend(sendMessage.Trim());
                 // The same buffer is reused, which is fine only because the text was already
                 // decoded.

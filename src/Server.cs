@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Net.Sockets;
 using System.Net;
+using System.Collections;
 
 namespace telsaVan
 {
@@ -70,9 +71,10 @@ namespace telsaVan
                 _ServerFlag = false;
                 // Abort is what ends the thread while it is blocked in Accept.
                 _ServerTh.Abort();
-                // Only the most recently accepted client is held here; other client sockets are
-                // not closed by this call.
-                _Client.Close();
+                // Each closed socket's receive callback removes its own key, so a copy is walked.
+                foreach (Socket _socket in new ArrayList(ClientGroup._ClientTable.Values)) {
+                    _socket.Close();
+                }
                 _Server.Close();
                 result = true;
             }

@@ -115,5 +115,44 @@ namespace telsaVan
                 Assert.True(server.serverStop());
             }
         }
+
+        [Fact]
+        public void DisconnectRemovesTheClientFromTheCount() {
+            Server server = new Server();
+            Assert.True(server.serverStart());
+            TcpClient a = Connect();
+            string key = Keys(1)[0];
+            using (TcpClient b = Connect()) {
+                Keys(2);
+                a.Close();
+                WaitFor(() => _Console.ToString().Contains("클라이언트 접속끊킴 " + key));
+                b.GetStream().Write(Encoding.UTF8.GetBytes("x"), 0, 1);
+                Assert.Equal("1x\0", Read(b, 3));
+                Assert.True(server.serverStop());
+            }
+        }
+
+        [Fact]
+        public void StopWithNoClientsClosesThePort() {
+            Server server = new Server();
+            Assert.True(server.serverStart());
+            // No client may connect here, so the listener is looked for in the kernel's table (1257 is 04E9).
+            WaitFor(() => File.ReadAllText("/proc/net/tcp").Contains(":04E9 00000000:0000 0A"));
+            Assert.True(server.serverStop());
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 1257));
+        }
+
+        [Fact]
+        public void StopClosesEveryClient() {
+            Server server = new Server();
+            Assert.True(server.serverStart());
+            using (TcpClient a = Connect())
+            using (TcpClient b = Connect()) {
+                Keys(2);
+                Assert.True(server.serverStop());
+                Assert.Equal(0, a.GetStream().Read(new byte[1], 0, 1));
+                Assert.Equal(0, b.GetStream().Read(new byte[1], 0, 1));
+            }
+        }
     }
 }
