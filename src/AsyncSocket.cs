@@ -33,13 +33,20 @@ namespace telsaVan
         private void strSend(string strData) {
             // The same byte array is sent to every client, including the sender.
             byte[] bytesData = System.Text.Encoding.Default.GetBytes(strData);
-            foreach (Socket _socket in ClientGroup._ClientTable.Values) {
-                _socket.BeginSend(bytesData, 
-                    0, 
-                    bytesData.Length, 
-                    SocketFlags.None, 
-                    new AsyncCallback(strSendCallBack), 
-                    _socket);
+            lock (ClientGroup._ClientTable.SyncRoot) {
+                foreach (Socket _socket in ClientGroup._ClientTable.Values) {
+                    try {
+                        _socket.BeginSend(bytesData, 
+                            0, 
+                            bytesData.Length, 
+                            SocketFlags.None, 
+                            new AsyncCallback(strSendCallBack), 
+                            _socket);
+                    }
+                    catch {
+                        // A client whose send fails is dropped by its own receive, not the sender's.
+                    }
+                }
             }
         }
  

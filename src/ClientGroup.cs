@@ -11,7 +11,8 @@ namespace telsaVan
         public ClientGroup() {
             // The table is static, so constructing another group replaces the table every socket
             // reads from.
-            _ClientTable = new Hashtable();
+            // Synchronized, as the accept thread adds while receive callbacks remove and enumerate.
+            _ClientTable = Hashtable.Synchronized(new Hashtable());
         }
  
         public void ClientAdd(String ipAddress, Socket client) {

@@ -72,8 +72,10 @@ namespace telsaVan
                 // Abort is what ends the thread while it is blocked in Accept.
                 _ServerTh.Abort();
                 // Each closed socket's receive callback removes its own key, so a copy is walked.
-                foreach (Socket _socket in new ArrayList(ClientGroup._ClientTable.Values)) {
-                    _socket.Close();
+                lock (ClientGroup._ClientTable.SyncRoot) {
+                    foreach (Socket _socket in new ArrayList(ClientGroup._ClientTable.Values)) {
+                        _socket.Close();
+                    }
                 }
                 _Server.Close();
                 result = true;

@@ -112,6 +112,14 @@ namespace telsaVan
                 a.GetStream().Write(Encoding.UTF8.GetBytes("hi"), 0, 2);
                 Assert.Equal("2hi\0", Read(a, 4));
                 Assert.Equal("2hi\0", Read(b, 4));
+                // A broken socket in the table does not cost the sender its connection.
+                Socket broken = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                broken.Close();
+                ClientGroup._ClientTable.Add("broken", broken);
+                for (int i = 0; i < 2; i++) {
+                    a.GetStream().Write(Encoding.UTF8.GetBytes("hi"), 0, 2);
+                    Assert.Equal("3hi\0", Read(a, 4));
+                }
                 Assert.True(server.serverStop());
             }
         }
