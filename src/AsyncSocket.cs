@@ -54,10 +54,12 @@ namespace telsaVan
         private void ReceiveCallBack(IAsyncResult ar) {
             try {
                 StateObject recvState = (StateObject)ar.AsyncState;
-                // Zero bytes means the peer closed; the client is removed as on a failed receive.
+                // Zero bytes means the peer closed; the client is removed and closed as on a failed receive.
                 int recvByte = _AsyncSocket.EndReceive(ar);
                 if (recvByte == 0) {
                     ClientGroup._ClientTable.Remove(_NowStateClientIPAddress);
+                    // An empty send closes the socket in its callback, after the sends already started to it.
+                    _AsyncSocket.BeginSend(new byte[0], 0, 0, SocketFlags.None, new AsyncCallback(CloseCallBack), null);
                     Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientIPAddress);
                     return;
                 }
@@ -74,11 +76,16 @@ namespace telsaVan
                 Receive(recvState);
             }
             catch {
-                // Any failure while receiving or forwarding counts as a disconnect for this
-                // client.
+                // Any failure while receiving counts as a disconnect for this client.
                 ClientGroup._ClientTable.Remove(_NowStateClientIPAddress);
+                _AsyncSocket.Close();
                 Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientIPAddress);
             }
+        }
+
+        //소켓 종료 이벤트
+        private void CloseCallBack(IAsyncResult ar) {
+            _AsyncSocket.Close();
         }
 
         //소켓 데이타 송신완료 이벤트

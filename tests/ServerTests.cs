@@ -132,8 +132,14 @@ namespace telsaVan
             string key = Keys(1)[0];
             using (TcpClient b = Connect()) {
                 Keys(2);
+                // A client that sends and then closes its side still gets its text, then the close.
+                a.GetStream().Write(Encoding.UTF8.GetBytes("bye"), 0, 3);
+                a.Client.Shutdown(SocketShutdown.Send);
+                Assert.Equal("2bye\0", Read(a, 5));
+                Assert.Equal(0, a.GetStream().Read(new byte[1], 0, 1));
                 a.Close();
                 WaitFor(() => _Console.ToString().Contains("클라이언트 접속끊킴 " + key));
+                Assert.Equal("2bye\0", Read(b, 5));
                 b.GetStream().Write(Encoding.UTF8.GetBytes("x"), 0, 1);
                 Assert.Equal("1x\0", Read(b, 3));
                 Assert.True(server.serverStop());
