@@ -21,6 +21,15 @@ namespace telsaVan
             bool result = false;
             try {
                 _Cg = new ClientGroup();
+                // The port is bound here, so a start that cannot listen reports false.
+                _Server = new Socket(
+                    AddressFamily.InterNetwork,
+                    SocketType.Stream,
+                    ProtocolType.Tcp);
+                IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, _Port);
+                _Server.Bind(localEndPoint);
+                // Backlog of 3 pending connections waiting to be accepted.
+                _Server.Listen(3);
                 _ServerFlag = true;
                 _ServerTh = new Thread(new ThreadStart(Accept));
                 _ServerTh.Start();
@@ -36,16 +45,7 @@ namespace telsaVan
         ///클라이언트 접속 이벤트
         ///</summary>
         private void Accept() {
-            _Server = new Socket(
-                AddressFamily.InterNetwork,
-                SocketType.Stream,
-                ProtocolType.Tcp);
             try {
-                IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, _Port);
-                _Server.Bind(localEndPoint);
-                // Backlog of 3 pending connections waiting to be accepted.
-                _Server.Listen(3);
- 
                 while (_ServerFlag) {
                     // Accept blocks, so clearing the flag only stops the loop after one more
                     // client connects.
@@ -57,7 +57,14 @@ namespace telsaVan
                         while (ClientGroup._ClientTable.ContainsKey(ipAdd)) {
                             ipAdd = _Rnd.Next().ToString();
                         }
-                        _Cg.ClientAdd(ipAdd, _Client);
+                        try {
+                            _Cg.ClientAdd(ipAdd, _Client);
+                        }
+                        catch {
+                            // One client failing to start receiving does not end the accept loop.
+                            ClientGroup._ClientTable.Remove(ipAdd);
+                            _Client.Close();
+                        }
                     }
                 }
             }

@@ -64,6 +64,10 @@ namespace telsaVan
 
         [Fact]
         public void StartPrintsAndAcceptsOnPort1257() {
+            TcpListener taken = new TcpListener(System.Net.IPAddress.Any, 1257);
+            taken.Start();
+            Assert.False(new Server().serverStart());
+            taken.Stop();
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + typeof(Server).Assembly.Location + "\"") {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -150,8 +154,6 @@ namespace telsaVan
         public void StopWithNoClientsClosesThePort() {
             Server server = new Server();
             Assert.True(server.serverStart());
-            // No client may connect here, so the listener is looked for in the kernel's table (1257 is 04E9).
-            WaitFor(() => File.ReadAllText("/proc/net/tcp").Contains(":04E9 00000000:0000 0A"));
             Assert.True(server.serverStop());
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 1257));
         }
