@@ -8,11 +8,11 @@ namespace telsaVan
     class AsyncSocket
     {          
         private Socket _AsyncSocket;
-        private string _NowStateClientIPAddress;//현재 소켓의 클라이언트 키
+        private string _NowStateClientKey;//현재 소켓의 클라이언트 키
  
-        public AsyncSocket(string ipAddress, Socket client) {
+        public AsyncSocket(string clientKey, Socket client) {
             _AsyncSocket = client;
-            _NowStateClientIPAddress = ipAddress;
+            _NowStateClientKey = clientKey;
             StateObject _SendObj = new StateObject();
             Receive(_SendObj);
         }
@@ -57,10 +57,10 @@ namespace telsaVan
                 // Zero bytes means the peer closed; the client is removed and closed as on a failed receive.
                 int recvByte = _AsyncSocket.EndReceive(ar);
                 if (recvByte == 0) {
-                    ClientGroup._ClientTable.Remove(_NowStateClientIPAddress);
+                    ClientGroup._ClientTable.Remove(_NowStateClientKey);
                     // An empty send closes the socket in its callback, after the sends already started to it.
                     _AsyncSocket.BeginSend(new byte[0], 0, 0, SocketFlags.None, new AsyncCallback(CloseCallBack), null);
-                    Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientIPAddress);
+                    Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientKey);
                     return;
                 }
 
@@ -77,9 +77,9 @@ namespace telsaVan
             }
             catch {
                 // Any failure while receiving counts as a disconnect for this client.
-                ClientGroup._ClientTable.Remove(_NowStateClientIPAddress);
+                ClientGroup._ClientTable.Remove(_NowStateClientKey);
                 _AsyncSocket.Close();
-                Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientIPAddress);
+                Console.WriteLine("클라이언트 접속끊킴 {0}", _NowStateClientKey);
             }
         }
 

@@ -15,12 +15,12 @@ namespace telsaVan
             _ClientTable = Hashtable.Synchronized(new Hashtable());
         }
  
-        public void ClientAdd(String ipAddress, Socket client) {
-            _ClientTable.Add(ipAddress, client);
+        public void ClientAdd(String clientKey, Socket client) {
+            _ClientTable.Add(clientKey, client);
             // The new object starts receiving at once; it stays alive through its pending receive,
             // not through this variable.
-            AsyncSocket SendSocket = new AsyncSocket(ipAddress, client);
-            Console.WriteLine("클라이언트 접속함 {0}", ipAddress);
+            AsyncSocket SendSocket = new AsyncSocket(clientKey, client);
+            Console.WriteLine("클라이언트 접속함 {0}", clientKey);
         }
     }
 }

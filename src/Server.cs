@@ -53,16 +53,16 @@ namespace telsaVan
                     if (_Client.Connected) {
                         // The first try draws a key from 0 to 299; once that key is taken, retries
                         // draw from the full non-negative int range.
-                        string ipAdd = _Rnd.Next(300).ToString();
-                        while (ClientGroup._ClientTable.ContainsKey(ipAdd)) {
-                            ipAdd = _Rnd.Next().ToString();
+                        string clientKey = _Rnd.Next(300).ToString();
+                        while (ClientGroup._ClientTable.ContainsKey(clientKey)) {
+                            clientKey = _Rnd.Next().ToString();
                         }
                         try {
-                            _Cg.ClientAdd(ipAdd, _Client);
+                            _Cg.ClientAdd(clientKey, _Client);
                         }
                         catch {
                             // One client failing to start receiving does not end the accept loop.
-                            ClientGroup._ClientTable.Remove(ipAdd);
+                            ClientGroup._ClientTable.Remove(clientKey);
                             _Client.Close();
                         }
                     }
