@@ -13,8 +13,7 @@ namespace telsaVan
         public AsyncSocket(string clientKey, Socket client) {
             _AsyncSocket = client;
             _NowStateClientKey = clientKey;
-            StateObject _SendObj = new StateObject();
-            Receive(_SendObj);
+            Receive(new StateObject());
         }
 
         private void Receive(StateObject objState) {

@@ -18,8 +18,8 @@ namespace telsaVan
         public void ClientAdd(String clientKey, Socket client) {
             _ClientTable.Add(clientKey, client);
             // The new object starts receiving at once; it stays alive through its pending receive,
-            // not through this variable.
-            AsyncSocket SendSocket = new AsyncSocket(clientKey, client);
+            // as nothing else holds it.
+            new AsyncSocket(clientKey, client);
             Console.WriteLine("클라이언트 접속함 {0}", clientKey);
         }
     }
