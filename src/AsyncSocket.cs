@@ -66,8 +66,8 @@ namespace telsaVan
                 string addMessage = System.Text.Encoding.Default.GetString(recvState._Buffer, 0, recvByte);
                 // The count comes before the text with no separator, so a client with 12
                 // connections sending "hi" yields "12hi".
-                int cutNumber = ClientGroup._ClientTable.Count;
-                string sendMessage = cutNumber + addMessage + "\0";
+                int clientCount = ClientGroup._ClientTable.Count;
+                string sendMessage = clientCount + addMessage + "\0";
                 // Trim strips white space only, not the trailing "\0", so the terminator is sent.
                 strSend(sendMessage.Trim());
                 // The same buffer is reused, which is fine only because the text was already
@@ -92,8 +92,8 @@ namespace telsaVan
             try {
                 Socket sendSocket = (Socket)ar.AsyncState;
                 // The send result is not checked further; send errors are ignored.
-                int recvByte = sendSocket.EndSend(ar);
-                if (recvByte == 0) {
+                int sendByte = sendSocket.EndSend(ar);
+                if (sendByte == 0) {
                     return;
                 }
             }
